@@ -6,8 +6,9 @@ using HPSocketCS;
 namespace DrariMex
 {
     /// <summary>
-    /// Wraps an HPSocketCS TcpClient and raises connect and receive callbacks to the host as
-    /// client_OnConnect and client_OnReceive with a SocketClientEventArgs.
+    /// Wraps an HPSocketCS TcpClient and raises connect, send, receive and close callbacks to the
+    /// host as client_OnConnect, client_OnSend, client_OnReceive and client_OnClose with a
+    /// SocketClientEventArgs.
     /// </summary>
     public class SocketClient
     {
@@ -94,6 +95,10 @@ namespace DrariMex
         private HandleResult _scoketClient_OnClose(TcpClient sender, SocketOperation enOperation, int errorCode)
         {
             Status = sender.State;
+            _socketClientEventArgs.CLIENT = sender;
+            _socketClientEventArgs.ErrCode = errorCode.ToString();
+            _socketClientEventArgs.STATUS = sender.State.ToString();
+            OnClose(_socketClientEventArgs);
             // Ignore tells HPSocket the event was handled with no further action.
             return HandleResult.Ignore;
         }
@@ -101,7 +106,7 @@ namespace DrariMex
         private HandleResult _scoketClient_OnReceive(TcpClient sender, byte[] bytes)
         {
             Status = sender.State;
-            // The same args object is reused for every connect and receive callback, so a handler
+            // The same args object is reused for every callback, so a handler
             // that needs these values after it returns must copy them.
             _socketClientEventArgs.CLIENT = sender;
             // This writes into the ip and port fields by ref, so they hold the last remote host
@@ -118,6 +123,10 @@ namespace DrariMex
         private HandleResult _scoketClient_OnSend(TcpClient sender, byte[] bytes)
         {
             Status = sender.State;
+            _socketClientEventArgs.CLIENT = sender;
+            _socketClientEventArgs.SENDbytes = bytes;
+            _socketClientEventArgs.STATUS = sender.State.ToString();
+            OnSend(_socketClientEventArgs);
             return HandleResult.Ignore;
         }
 
