@@ -34,10 +34,10 @@ namespace HPSocketCS
 
         public bool Connect(string ip, ushort port, bool async)
         {
+            IPAddress address = IPAddress.Parse(ip);
             if (State != ServiceState.Stopped)
                 return false;
             State = ServiceState.Starting;
-            IPAddress address = IPAddress.Parse(ip);
             if (!async)
                 return Start(address, port);
             new Thread(() => Start(address, port)) { IsBackground = true }.Start();
